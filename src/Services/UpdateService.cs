@@ -134,3 +134,5 @@ public static class UpdateService
         return string.Join('.', parts.GetRange(0, 4));
     }
 }
+
+public sealed record UpdateInfo(string Version, string Url, string Sha256, long Size);
