@@ -1,5 +1,8 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using PelteLix.Stubs;
 
 namespace PelteLix.Tests;
 
@@ -19,6 +22,18 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         Environment.SetEnvironmentVariable("PATH",
             Path.Combine(RepoRoot, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    /// <summary>The stand-in account server on a free loopback port, with its users.json.</summary>
+    public static AccountsServer StartStandIn(string releasesDir = "")
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var server = new AccountsServer(port, Path.Combine(AppContext.BaseDirectory, "users.json"), releasesDir);
+        server.Start();
+        return server;
     }
 
     private static string FindRoot()
