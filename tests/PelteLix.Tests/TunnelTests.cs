@@ -1,10 +1,6 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using PelteLix.Services;
-using Xunit;
 
 namespace PelteLix.Tests;
 
@@ -86,25 +82,11 @@ public class TunnelMonitorTests
         Assert.Equal(new ThroughputSample(0, 0, 0, 0, false), new StatusMonitor().SampleThroughput("no-such-nic"));
     }
 
-    [Theory]
-    [InlineData("127.0.0.1", "127.0.0.1")]
-    [InlineData("not an ip", null)]
-    public async Task ExitIp(string answer, string? expected)
+    [Fact]
+    public async Task ExitIp_IsTheEchoedAddress_OrNullForAnythingElse()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var serve = Task.Run(async () =>
-        {
-            var ctx = await http.GetContextAsync();
-            await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(answer + "\n"));
-            ctx.Response.Close();
-        });
-        Assert.Equal(expected, await new StatusMonitor($"http://127.0.0.1:{port}/").GetExitIpAsync());
-        await serve;
+        using var server = TestEnvironment.StartStandIn();
+        Assert.Equal("127.0.0.1", await new StatusMonitor(server.BaseUrl + "/ip").GetExitIpAsync());
+        Assert.Null(await new StatusMonitor(server.BaseUrl + "/update/manifest.json").GetExitIpAsync());
     }
 }
