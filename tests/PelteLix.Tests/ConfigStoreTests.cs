@@ -56,3 +56,27 @@ public class ConfigStoreTests
         Assert.False(File.Exists(path));
     }
 }
+
+[Collection("DataDir")]
+public class AppSettingsTests
+{
+    [Fact]
+    public void Load_KeepsTheDeviceIdAcrossStarts_AndFallsBackToDefaultsOnABrokenFile()
+    {
+        Directory.CreateDirectory(Paths.DataDir);
+        File.Delete(Paths.SettingsFile);
+        var first = AppSettings.Load();
+        first.AutoConnect = true;
+        first.Save();
+        var again = AppSettings.Load();
+        Assert.Equal(first.DeviceId, again.DeviceId);
+        Assert.True(again.AutoConnect);
+
+        File.WriteAllText(Paths.SettingsFile, "{ not json");
+        var fallback = AppSettings.Load();
+        Assert.False(fallback.AutoConnect);
+        Assert.Equal("PelteLix", fallback.TunnelName);
+        Assert.NotEqual(first.DeviceId, fallback.DeviceId);
+        Assert.Equal(fallback.DeviceId, AppSettings.Load().DeviceId);
+    }
+}

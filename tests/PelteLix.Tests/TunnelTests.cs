@@ -39,6 +39,7 @@ public class TunnelJobTests
     [Fact]
     public void FailuresAreReported()
     {
+        Directory.CreateDirectory(Paths.DataDir);
         File.Delete(Paths.EncryptedConfig);
         Assert.NotEqual(0, ElevatedOps.Dispatch("connect", Settings()));
         Assert.NotNull(TunnelController.ReadConnectError());
