@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 
 namespace PelteLix.Services;
@@ -18,7 +17,7 @@ public static class ElevatedOps
             case "connect": return Connect(name);
             case "disconnect":
             {
-                var (code, _, err) = Run(Paths.WireGuardExe, "/uninstalltunnelservice " + name);
+                var (code, _, err) = TunnelController.Run(Paths.WireGuardExe, "/uninstalltunnelservice " + name);
                 ConfigStore.DeleteActive(name);
                 if (code == 0) Logger.Info("tunnel service removed: " + name);
                 else Logger.Error($"tunnel service removal failed ({code}): {err}");
@@ -26,7 +25,7 @@ public static class ElevatedOps
             }
             case "stats":
             {
-                var (code, output, err) = Run(Paths.WgExe, $"show {name} dump");
+                var (code, output, err) = TunnelController.Run(Paths.WgExe, $"show {name} dump");
                 Directory.CreateDirectory(Paths.DataDir);
                 File.WriteAllText(Paths.StatsFile, output);
                 if (code != 0) Logger.Warn($"wg show failed ({code}): {err}");
@@ -43,7 +42,7 @@ public static class ElevatedOps
         if (!ConfigStore.HasConfig) return Fail("No VPN configuration is stored. Sign in or import a config first.");
         if (!Paths.WireGuardInstalled) return Fail("WireGuard is not installed (" + Paths.WireGuardExe + " not found).");
         var path = ConfigStore.MaterializeActive(name);
-        var (code, output, err) = Run(Paths.WireGuardExe, $"/installtunnelservice \"{path}\"");
+        var (code, output, err) = TunnelController.Run(Paths.WireGuardExe, $"/installtunnelservice \"{path}\"");
         if (code == 0)
         {
             Logger.Info("tunnel service installed: " + name);
@@ -66,26 +65,5 @@ public static class ElevatedOps
         }
         catch (Exception ex) { Logger.Warn("could not record connect error: " + ex.Message); }
         return code;
-    }
-
-    /// <summary>Run a program without a window; (exit code, stdout, stderr), or (-1, "", reason) if it can't start.</summary>
-    private static (int Code, string Output, string Error) Run(string exe, string args)
-    {
-        try
-        {
-            using var p = Process.Start(new ProcessStartInfo(exe, args)
-            {
-                CreateNoWindow = true,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            })!;
-            // stderr is read alongside stdout so neither pipe can fill up and stall the program.
-            var err = p.StandardError.ReadToEndAsync();
-            var output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return (p.ExitCode, output, err.Result.Trim());
-        }
-        catch (Exception ex) { return (-1, "", ex.Message); }
     }
 }

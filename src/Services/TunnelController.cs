@@ -80,6 +80,13 @@ public static class TunnelController
     /// </summary>
     public static (int, string) RunWithInput(string exe, string args, string input)
     {
+        var (code, output, _) = Run(exe, args, input);
+        return (code, output);
+    }
+
+    /// <summary>Run a program without a window; (exit code, stdout, stderr), or (-1, "", reason) if it can't start.</summary>
+    internal static (int Code, string Output, string Error) Run(string exe, string args, string input = "")
+    {
         try
         {
             using var p = Process.Start(new ProcessStartInfo(exe, args)
@@ -88,18 +95,21 @@ public static class TunnelController
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
             });
-            if (p is null) return (-1, "");
+            if (p is null) return (-1, "", "");
             p.StandardInput.Write(input);
             p.StandardInput.Close();
+            // stderr is read alongside stdout so neither pipe can fill up and stall the program.
+            var err = p.StandardError.ReadToEndAsync();
             var output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
-            return (p.ExitCode, output);
+            return (p.ExitCode, output, err.Result.Trim());
         }
         catch (Exception ex)
         {
             Logger.Warn($"could not run {Path.GetFileName(exe)}: {ex.Message}");
-            return (-1, "");
+            return (-1, "", ex.Message);
         }
     }
 }
