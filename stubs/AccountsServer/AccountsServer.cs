@@ -119,7 +119,7 @@ public sealed class AccountsServer : IDisposable
             }
             case ("GET", "/update/manifest.json"):
             {
-                var newest = Releases().MaxBy(r => r.Version);
+                var newest = Releases().OrderByDescending(r => r.Version).FirstOrDefault();
                 if (newest.File is null) { Reply(resp, 200, new { }); return; }
                 var bytes = File.ReadAllBytes(newest.File);
                 Reply(resp, 200, new
