@@ -283,7 +283,7 @@ public sealed class MainViewModel : ObservableObject
                          : "Verified · server confirms your tunnel";
             }
         }
-        else if (!IsConnected)
+        else if (!IsConnected && Status != TunnelStatus.Stopping)
         {
             Liveness = "—";
             if (ServerVerified) ServerVerified = false;
@@ -317,7 +317,9 @@ public sealed class MainViewModel : ObservableObject
 
     private void OnStatusTransition(TunnelStatus was, TunnelStatus now)
     {
-        if (now == TunnelStatus.Running && was != TunnelStatus.Running)
+        // Stopping still counts as connected until the tunnel is really down, so a cancelled
+        // disconnect neither notifies nor restarts the connected timer and verification.
+        if (now == TunnelStatus.Running && _connectedSince is null)
         {
             // ServerVerified is reset before the burst starts, because the burst loop runs only
             // while it is false.
@@ -325,10 +327,10 @@ public sealed class MainViewModel : ObservableObject
             ServerVerified = false; // will be set only by server-side corroboration
             _ = VerifyBurstAsync();
         }
-        else if (now != TunnelStatus.Running && was == TunnelStatus.Running)
+        else if (now is not (TunnelStatus.Running or TunnelStatus.Stopping) && _connectedSince is not null)
         {
-            // The disconnect notice fires only when leaving Running, not for Starting to Stopped
-            // after a failed connect.
+            // The disconnect notice fires only when a connected tunnel goes down, not for Starting
+            // to Stopped after a failed connect.
             _connectedSince = null;
             ExitProtected = false;
             ServerVerified = false;
@@ -459,7 +461,13 @@ public sealed class MainViewModel : ObservableObject
         {
             // Stopping is set first, so IsBusy disables the toggle while the disconnect runs.
             Status = TunnelStatus.Stopping;
-            await TunnelController.DisconnectAsync();
+            // A cancelled UAC prompt leaves the tunnel up, so the sign-out is abandoned.
+            if (await TunnelController.DisconnectAsync() == 1223)
+            {
+                Status = TunnelStatus.Running;
+                Logger.Warn("sign-out cancelled at UAC");
+                return;
+            }
             await TickAsync();
         }
         await _auth.SignOutAsync();
@@ -774,9 +782,13 @@ public sealed class MainViewModel : ObservableObject
         {
             Status = TunnelStatus.Stopping;
             var d = await TunnelController.DisconnectAsync();
-            // 1223 is treated here as the user cancelling the UAC prompt; only a log entry is
-            // written.
-            if (d == 1223) Logger.Warn("disconnect cancelled at UAC");
+            // 1223 is the user cancelling the UAC prompt: the tunnel is still up, so Stopping is
+            // cleared back to Running.
+            if (d == 1223)
+            {
+                Status = TunnelStatus.Running;
+                Logger.Warn("disconnect cancelled at UAC");
+            }
         }
         else
         {
