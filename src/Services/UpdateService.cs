@@ -38,27 +38,27 @@ public static class UpdateService
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("win", out var w)) return null;
 
-            var def = w.TryGetProperty("version", out var v) ? v.GetString() : null;
+            var version = w.TryGetProperty("version", out var v) ? v.GetString() : null;
             var installerUrl = w.TryGetProperty("setupUrl", out var u) ? u.GetString() : null;
             var sha256 = w.TryGetProperty("sha256", out var s) ? s.GetString() : "";
             // A non-numeric size throws and lands in the catch, so the check returns null.
             var size = w.TryGetProperty("size", out var z) ? z.GetInt64() : 0;
 
-            if (def is null || installerUrl is null) return null;
+            if (version is null || installerUrl is null) return null;
             if (string.IsNullOrWhiteSpace(sha256))
             {
                 Logger.Warn("update check: manifest entry has no sha256, ignoring");
                 return null;
             }
-            if (!Version.TryParse(Normalize(def), out var remote)) return null;
+            if (!Version.TryParse(Normalize(version), out var remote)) return null;
             if (remote <= CurrentVersion)
             {
-                Logger.Info($"update check: current v{CurrentVersionText}, latest v{def} — up to date");
+                Logger.Info($"update check: current v{CurrentVersionText}, latest v{version} — up to date");
                 return null;
             }
 
-            Logger.Info("update available: v" + CurrentVersionText + " -> v" + def);
-            return new UpdateInfo(def, installerUrl, sha256 ?? "", size);
+            Logger.Info("update available: v" + CurrentVersionText + " -> v" + version);
+            return new UpdateInfo(version, installerUrl, sha256, size);
         }
         catch (Exception ex)
         {
