@@ -180,7 +180,7 @@ public static class ConfigStore
     public static TunnelMeta Parse(string conf)
     {
         // Keys are case-insensitive, the first matching line wins, and a missing key gives "—".
-        string? Find(string key)
+        string Find(string key)
         {
             var m = Regex.Match(conf, @"(?im)^\s*" + Regex.Escape(key) + @"\s*=\s*(.+?)\s*$");
             return m.Success ? m.Groups[1].Value.Trim() : "—";
@@ -191,10 +191,10 @@ public static class ConfigStore
             throw new InvalidDataException("File is not a valid WireGuard configuration.");
 
         return new TunnelMeta(
-            Address: Find("Address") ?? "—",
-            Endpoint: Find("Endpoint") ?? "—",
-            AllowedIps: Find("AllowedIPs") ?? "—",
-            Dns: Find("DNS") ?? "—");
+            Address: Find("Address"),
+            Endpoint: Find("Endpoint"),
+            AllowedIps: Find("AllowedIPs"),
+            Dns: Find("DNS"));
     }
 }
 
