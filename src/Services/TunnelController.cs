@@ -12,7 +12,7 @@ namespace PelteLix.Services;
 public static class TunnelController
 {
     /// <summary>Win32 ERROR_CANCELLED: the user declined the UAC prompt.</summary>
-    private const int UacDeclined = 1223;
+    public const int UacDeclined = 1223;
 
     /// <summary>State of the service WireGuard installs for the tunnel ("WireGuardTunnel$name").</summary>
     public static TunnelStatus GetStatus(string tunnelName)

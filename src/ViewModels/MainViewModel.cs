@@ -31,7 +31,7 @@ public sealed class MainViewModel : ObservableObject
     private string _totals = "↓ 0.0 B   ↑ 0.0 B";
     private string _liveness = "—";
     private string _connectedSinceText = "";
-    private string _handshake = "—";
+    private string _handshakeText = "—";
     private string _cfgEndpoint = "—";
     private string _cfgAddress = "—";
     private string _cfgAllowed = "—";
@@ -204,7 +204,7 @@ public sealed class MainViewModel : ObservableObject
     public string Totals { get => _totals; private set => Set(ref _totals, value); }
     public string Liveness { get => _liveness; private set => Set(ref _liveness, value); }
     public string ConnectedSinceText { get => _connectedSinceText; private set => Set(ref _connectedSinceText, value); }
-    public string HandshakeText { get => _handshake; private set => Set(ref _handshake, value); }
+    public string HandshakeText { get => _handshakeText; private set => Set(ref _handshakeText, value); }
 
     public bool HasConfig => ConfigStore.HasConfig;
     public bool WireGuardMissing => !Paths.WireGuardInstalled;
@@ -227,7 +227,7 @@ public sealed class MainViewModel : ObservableObject
         set { if (Set(ref _startOnLogin, value)) AppSettings.SetStartOnLogin(value); }
     }
 
-    public string LogText => Logger.ReadFileTail(500);
+    public string LogText => Logger.ReadFileTail();
     public string LogFilePath => Logger.FilePath;
 
     // =================================================================
@@ -462,7 +462,7 @@ public sealed class MainViewModel : ObservableObject
             // Stopping is set first, so IsBusy disables the toggle while the disconnect runs.
             Status = TunnelStatus.Stopping;
             // A cancelled UAC prompt leaves the tunnel up, so the sign-out is abandoned.
-            if (await TunnelController.DisconnectAsync() == 1223)
+            if (await TunnelController.DisconnectAsync() == TunnelController.UacDeclined)
             {
                 Status = TunnelStatus.Running;
                 Logger.Warn("sign-out cancelled at UAC");
@@ -781,10 +781,8 @@ public sealed class MainViewModel : ObservableObject
         if (IsConnected)
         {
             Status = TunnelStatus.Stopping;
-            var d = await TunnelController.DisconnectAsync();
-            // 1223 is the user cancelling the UAC prompt: the tunnel is still up, so Stopping is
-            // cleared back to Running.
-            if (d == 1223)
+            // A declined UAC prompt leaves the tunnel up, so Stopping is cleared back to Running.
+            if (await TunnelController.DisconnectAsync() == TunnelController.UacDeclined)
             {
                 Status = TunnelStatus.Running;
                 Logger.Warn("disconnect cancelled at UAC");
@@ -794,7 +792,7 @@ public sealed class MainViewModel : ObservableObject
         {
             Status = TunnelStatus.Starting;
             var rc = await TunnelController.ConnectAsync();
-            if (rc == 1223)
+            if (rc == TunnelController.UacDeclined)
             {
                 // Starting must be cleared on cancel, or IsBusy would keep the toggle disabled. On
                 // other failures, Status is left for the status poll to correct.
@@ -803,8 +801,8 @@ public sealed class MainViewModel : ObservableObject
             }
             else if (rc != 0)
             {
-                var act = TunnelController.ReadConnectError() ?? $"WireGuard returned code {rc}.";
-                ShowMessage?.Invoke("Couldn't connect", act);
+                var reason = TunnelController.ReadConnectError() ?? $"WireGuard returned code {rc}.";
+                ShowMessage?.Invoke("Couldn't connect", reason);
             }
         }
         await TickAsync();
